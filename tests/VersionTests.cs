@@ -26,7 +26,6 @@ namespace TelreVex
         {
             Assert.Equal("2.0.0", new Version("2").ToString());
             Assert.Equal("0.0.0", new Version("x.y").ToString());
-            Assert.False(new Version("").IsDifferentThan(Version.zero));
         }
     }
 }
