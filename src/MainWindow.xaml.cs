@@ -189,6 +189,7 @@ namespace TelreVex
                                         if (total.HasValue && total.Value > 0)
                                         {
                                             double pct = (received * 100.0) / total.Value;
+                                            DownloadProgress.IsIndeterminate = false;
                                             DownloadProgress.Value = pct;
                                             StatusText.Text = $"Descargando: {pct:0.0}% ({received / 1024} / {total.Value / 1024} KB)";
                                         }
