@@ -10,11 +10,11 @@ namespace TelreVex
 
         internal static Version zero = new Version(0, 0, 0);
 
-        internal Version(short a, short b, short c)
+        internal Version(short major, short minor, short subMinor)
         {
-            major = a;
-            minor = b;
-            subMinor = c;
+            this.major = major;
+            this.minor = minor;
+            this.subMinor = subMinor;
         }
 
         internal Version(string s)
